@@ -288,6 +288,17 @@ namespace Brarovo.Deployment.Update
                 {
                     return await action(s.Token).ConfigureAwait(false);
                 }
+                catch (OperationCanceledException)
+                {
+                    Status = UpdaterStatusType.Abort;
+                    throw;
+                }
+                catch (Exception ex)
+                {
+                    InternalError = ex;
+                    Status = UpdaterStatusType.Error;
+                    throw;
+                }
                 finally
                 {
                     cancelationSource = null;
