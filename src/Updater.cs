@@ -314,7 +314,7 @@ namespace Brarovo.Deployment.Update
             Status = UpdaterStatusType.LoadingUpdateInfo;
 
             var currentVer = ctx.CurrentVersion;
-            var providersToUse = providers.Any()?providers.AsEnumerable(): new [] { DefaultReleaseProvider }.AsEnumerable();
+            var providersToUse = providers.Any()?providers.AsEnumerable(): new [] { DefaultReleaseProvider };
             var loadTasks = from provider in providersToUse
                             select LoadReleasesAsync(provider, ctx, token);
             var providerResults = await Task.WhenAll(loadTasks);
