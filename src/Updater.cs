@@ -507,10 +507,10 @@ namespace Brarovo.Deployment.Update
         private static void AddDirectorySecurity(string path, string account, FileSystemRights rights, AccessControlType controlType)
         {
             var directoryInfo = new DirectoryInfo(path);
-            var dirAccessRule = directoryInfo.GetAccessControl();
-            dirAccessRule.AddAccessRule(new FileSystemAccessRule(account, rights,
+            var directorySecurity = directoryInfo.GetAccessControl();
+            directorySecurity.AddAccessRule(new FileSystemAccessRule(account, rights,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, controlType));
-            directoryInfo.SetAccessControl(dirAccessRule);
+            directoryInfo.SetAccessControl(directorySecurity);
         }
 
         private void CreateCommandFile(string filePath, string arguments)
